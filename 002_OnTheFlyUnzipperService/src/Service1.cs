@@ -96,7 +96,7 @@ namespace OnTheFlyUnzipperService
             {
                 if (node.Name == attributeName)
                 {
-                    return node.InnerXml;
+                    return node.InnerText;
                 }
             }
             return "";

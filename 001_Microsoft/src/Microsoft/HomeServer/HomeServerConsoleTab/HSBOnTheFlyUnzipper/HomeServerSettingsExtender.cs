@@ -26,7 +26,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HSBOnTheFlyUnzipper
         private bool langChanged = false;
         private int width;
         private int height;
-        private String settingsPath = Application.StartupPath + "\\HSBOnTheFlyUnzipper_settings.xml";
+        private String settingsPath = Application.StartupPath + "\\GALVATECOnTheFlyUnzipper_settings.xml";
         private IConsoleServices services;
         private Control tabControl;
 
