@@ -128,6 +128,7 @@ namespace OnTheFlyUnzipper.Tests
         public void RarWithPrefixIsExtractedIntoItsFolderWithoutEntriesThatLeaveItAndRenamed()
         {
             Settings.Write(settingsFile, "en-US", watched + ";", "1", "1", "0", "1");
+            // A RAR 4 archive with stored entries a.txt, sub\b.txt and ..\evil.txt, written by hand.
             File.Copy(Path.Combine("data", "test.rar"), In("unzip_music.rar"));
             Start();
             Assert.True(WaitFor(() => File.Exists(In("unzipped_music.rar"))));
