@@ -27,7 +27,9 @@ namespace OnTheFlyUnzipperService
         protected override void OnStart(string[] args)
         {
             TimerCallback timerDelegate = new TimerCallback(Timer_Tick);
-            tStatus.TimerVariable = new Timer(timerDelegate, tStatus, 0, 5000);
+            // The first pass starts only once the timer is stored, as each pass changes it.
+            tStatus.TimerVariable = new Timer(timerDelegate, tStatus, -1, 5000);
+            tStatus.TimerVariable.Change(0, 5000);
         }
 
         protected override void OnStop()
@@ -167,7 +169,15 @@ namespace OnTheFlyUnzipperService
                     }
                     foreach (FileInfo f in files)
                     {
-                        Unzip(f, false);
+                        try
+                        {
+                            Unzip(f, false);
+                        }
+                        catch (Exception x)
+                        {
+                            // A failing archive, such as a broken one, is logged and passed over.
+                            WriteLog(x);
+                        }
                     }
 
                     if (getInfo("UsePrefix") == "1")
@@ -180,7 +190,16 @@ namespace OnTheFlyUnzipperService
                     }
                     foreach (FileInfo f in files)
                     {
-                        Unzip(f, true);
+                        try
+                        {
+                            Unzip(f, true);
+                        }
+                        catch (Exception x)
+                        {
+                            // A failing archive, such as a broken one, is logged and passed over.
+                            WriteLog(x);
+                            rar.Close();
+                        }
                     }
                     files = null;
                     d = null;
@@ -188,12 +207,9 @@ namespace OnTheFlyUnzipperService
             }
             catch (Exception x)
             {
-                // Any failure ends the whole pass, including paths not yet visited; only the
-                // message is appended to the log.
-                StreamWriter sw = new StreamWriter(programFiles + @"\Windows Home Server\GALVATECOnTheFlyUnzipper_debug.log", true);
-                sw.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + "   " + x.Message);
-                sw.Flush();
-                sw.Close();
+                // Any other failure, such as a missing folder, ends the whole pass, including paths
+                // not yet visited; only the message is appended to the log.
+                WriteLog(x);
             }
             finally
             {
@@ -204,6 +220,22 @@ namespace OnTheFlyUnzipperService
             // Re-arms the timer only after this pass ends, so the next pass starts five seconds
             // after the previous one finished.
             tStatus.TimerVariable.Change(5000, 5000);
+        }
+
+        private void WriteLog(Exception x)
+        {
+            try
+            {
+                StreamWriter sw = new StreamWriter(programFiles + @"\Windows Home Server\GALVATECOnTheFlyUnzipper_debug.log", true);
+                sw.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + "   " + x.Message);
+                sw.Flush();
+                sw.Close();
+            }
+            catch (Exception)
+            {
+                // A log that can't be written, such as one locked by another program, must not end
+                // the service.
+            }
         }
 
         private void Unzip(FileInfo f, Boolean isRAR)

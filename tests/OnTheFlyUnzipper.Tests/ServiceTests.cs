@@ -162,11 +162,14 @@ namespace OnTheFlyUnzipper.Tests
         }
 
         [Fact]
-        public void AMissingFolderEndsThePassWithADatedLogLineAndTheNextPassRuns()
+        public void AMissingFolderEndsThePassABrokenArchiveOnlyItselfEachWithADatedLogLine()
         {
             String missing = In("missing");
             Settings.Write(settingsFile, "en-US", missing + ";" + watched + ";", "1", "1", "0", "1");
             Zip("unzip_e.zip", "x.txt");
+            // Zips go before rars, so the rar shows that the pass goes on after the broken zip.
+            File.WriteAllText(In("unzip_broken.zip"), "not a zip");
+            File.Copy(Path.Combine("data", "test.rar"), In("unzip_music.rar"));
             Start();
             Assert.True(WaitFor(() => File.Exists(logFile)));
             Thread.Sleep(1000);
@@ -176,7 +179,10 @@ namespace OnTheFlyUnzipper.Tests
             Assert.True(File.Exists(In("unzip_e.zip")));
 
             Directory.CreateDirectory(missing);
-            Assert.True(WaitFor(() => File.Exists(In("e", "x.txt"))));
+            Assert.True(WaitFor(() => File.Exists(In("e", "x.txt")) && File.Exists(In("unzipped_music.rar"))));
+            Assert.True(File.Exists(In("music", "a.txt")));
+            Assert.True(File.Exists(In("unzip_broken.zip")));
+            Assert.DoesNotContain(missing, File.ReadAllLines(logFile).Last());
         }
     }
 }
