@@ -350,7 +350,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HSBOnTheFlyUnzipper
 
         public string getInfo(String attributeName)
         {
-            if (!File.Exists((string)settingsPath))
+            if (!File.Exists(settingsPath))
             {
                 createNewSettingsFile();
             }
@@ -374,7 +374,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HSBOnTheFlyUnzipper
         }
         private void setInfo(String attributeName, String attributeValue)
         {
-            if (!File.Exists((string)settingsPath))
+            if (!File.Exists(settingsPath))
             {
                 createNewSettingsFile();
             }
@@ -387,9 +387,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HSBOnTheFlyUnzipper
             {
                 if (node.Name == attributeName)
                 {
-                    XmlNode node2 = node;
-                    node2.InnerText = attributeValue;
-                    xmlDoc.DocumentElement.ReplaceChild(node2, node);
+                    node.InnerText = attributeValue;
                     break;
                 }
             }
