@@ -28,7 +28,7 @@ namespace OnTheFlyUnzipperService
         {
             TimerCallback timerDelegate = new TimerCallback(Timer_Tick);
             // The first pass starts only once the timer is stored, as each pass changes it.
-            tStatus.TimerVariable = new Timer(timerDelegate, tStatus, -1, 5000);
+            tStatus.TimerVariable = new Timer(timerDelegate, tStatus, Timeout.Infinite, 5000);
             tStatus.TimerVariable.Change(0, 5000);
         }
 
@@ -118,12 +118,9 @@ namespace OnTheFlyUnzipperService
             {
                 if (node.Name == attributeName)
                 {
-                    XmlNode newNode = node;
                     // Assigning InnerXml parses the value as markup, so characters like "<" or "&"
                     // in a path must be escaped.
-                    newNode.InnerXml = attributeValue;
-
-                    doc.DocumentElement.ReplaceChild(newNode, node);
+                    node.InnerXml = attributeValue;
 
                     break;
                 }
@@ -141,7 +138,7 @@ namespace OnTheFlyUnzipperService
         {
             // Stops the timer while a tick runs, so a slow extraction cannot overlap the next
             // tick; it is re-armed after the finally block.
-            tStatus.TimerVariable.Change(-1, -1);
+            tStatus.TimerVariable.Change(Timeout.Infinite, Timeout.Infinite);
             try
             {
                 // Paths are separated by semicolons; empty entries, such as a trailing ";" or the
