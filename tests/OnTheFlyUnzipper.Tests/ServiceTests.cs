@@ -9,8 +9,8 @@ using Xunit;
 namespace OnTheFlyUnzipper.Tests
 {
     /// <summary>
-    /// Jobs 8 to 12: the service started as its host starts it, each time in an application
-    /// domain of its own, which ends with the test as the service's process would.
+    /// The service started as its host starts it, each time in an application domain of its own,
+    /// which ends with the test as the service's process would.
     /// </summary>
     public class ServiceTests : IDisposable
     {

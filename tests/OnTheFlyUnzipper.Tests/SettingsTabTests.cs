@@ -9,7 +9,7 @@ using Xunit;
 namespace OnTheFlyUnzipper.Tests
 {
     /// <summary>
-    /// Jobs 1 to 7: the settings tab as the stand-in console creates and shows it.
+    /// The settings tab as the stand-in console creates and shows it.
     /// </summary>
     public class SettingsTabTests : IDisposable
     {
